@@ -1336,7 +1336,7 @@ namespace NoahCfgDatabaseInterface
                         // Check if property exist and update if so
                         foreach (var attribute in node.Attributes)
                         {
-                            if (((XmlAttribute)attribute).Value == property)
+                            if (((XmlAttribute)attribute).Name == property)
                             {
                                 XmlHelper.Update(scopeNode.OwnerDocument, "Property", property, values[0]);
                                 return doc;

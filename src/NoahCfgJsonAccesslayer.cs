@@ -601,13 +601,40 @@ namespace NoahCfgDatabaseInterface
         {
             return null;
         }
+        /// <summary>
+        /// Copies the configuration file into destPath, created when missing, under its own name.
+        /// </summary>
         public bool CreateBackUp( string destPath)
         {
+            try
+            {
+                Directory.CreateDirectory(destPath);
+                File.Copy(ConfigurationFilePath, Path.Combine(destPath, Path.GetFileName(ConfigurationFilePath)), true);
+            }
+            catch (Exception e)
+            {
+                l.log.ErrorFormat("NoahCfgJsonAccesslayer.CreateBackUp: destPath {0}, Exception {1}", destPath, e);
+                throw;
+            }
             return true;
         }
 
+        /// <summary>
+        /// Copies the configuration file that CreateBackUp left in the folder restorePath over the
+        /// live one and reads it into memory.
+        /// </summary>
         public bool DbRestore(string restorePath)
         {
+            try
+            {
+                File.Copy(Path.Combine(restorePath, Path.GetFileName(ConfigurationFilePath)), ConfigurationFilePath, true);
+                Configuration = ReadConfiguration();
+            }
+            catch (Exception e)
+            {
+                l.log.ErrorFormat("NoahCfgJsonAccesslayer.DbRestore: restorePath {0}, Exception {1}", restorePath, e);
+                throw;
+            }
             return true;
         }
 
