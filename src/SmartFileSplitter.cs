@@ -112,6 +112,9 @@ namespace NoahCfgDatabaseInterface
 
 
                     _ListOfFileStreamObjects.Add(data);
+                    // The chunks are named as the file followed by their number, joined with '+'
+                    // for the copy command.
+                    _Tempfilenames = (i == 0 ? "" : _Tempfilenames + "+") + PathName + i;
 
                 }
                 fileStreamObj.Close();

@@ -287,7 +287,7 @@ namespace Tests
             }
         }
 
-        private static object Run(NoahCfgDatabaseIF cfgDatabase, Noah4EngineCommandEnum command, object data)
+        internal static object Run(NoahCfgDatabaseIF cfgDatabase, Noah4EngineCommandEnum command, object data)
         {
             object engineObject = new Noah4EngineCommand { Command = command, Data = data };
             cfgDatabase.HandleNoahEngineDataObject(ref engineObject);
