@@ -137,7 +137,6 @@ namespace System.Data.SqlServerCe
     public class SqlCeCommand : IDisposable
     {
         private readonly SqliteCommand command = new SqliteCommand();
-        private SqlCeConnection connection;
 
         public SqlCeCommand()
         {
@@ -162,11 +161,7 @@ namespace System.Data.SqlServerCe
             set { command.CommandType = value; }
         }
 
-        public SqlCeConnection Connection
-        {
-            get { return connection; }
-            set { connection = value; }
-        }
+        public SqlCeConnection Connection { get; set; }
 
         public SqlCeTransaction Transaction
         {
@@ -177,7 +172,7 @@ namespace System.Data.SqlServerCe
 
         private SqliteCommand Prepared()
         {
-            command.Connection = connection.Sqlite;
+            command.Connection = Connection.Sqlite;
             return command;
         }
 
@@ -250,9 +245,7 @@ namespace System.Data.SqlServerCe
         /// <summary>Creates an empty database file.</summary>
         public void CreateDatabase()
         {
-            string file = SqlCeConnection.FileName(connectionString);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
-            SqliteConnection.CreateFile(file);
+            SqliteConnection.CreateFile(SqlCeConnection.FileName(connectionString));
         }
 
         /// <summary>Rebuilds the file from the rows that can still be read.</summary>
