@@ -29,8 +29,8 @@ namespace NoahCfgDatabaseInterface
         private static readonly object SQLiteDataManagerLock = new object();
         public NoahCfgJsonAccesslayer()
         {
-            // An existing file is loaded as is; a new empty configuration is only written to disk
-            // by the first change or by Dispose.
+            // An existing file is loaded as is; a new empty configuration is written to disk at once,
+            // so that the next start finds a readable file.
             if (File.Exists(ConfigurationFilePath))
             {
                 Configuration = ReadConfiguration();
@@ -45,6 +45,7 @@ namespace NoahCfgDatabaseInterface
                 // The file is created here so that later writes find it; WriteConfiguration logs a
                 // warning when it is missing.
                 Util.CreateFileAccessSysAdm(ConfigurationFilePath);
+                WriteConfiguration(Configuration);
             }
         }
         public static NoahCfgJsonAccesslayer Instance

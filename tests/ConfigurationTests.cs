@@ -48,10 +48,15 @@ namespace Tests
             jsonLayer.GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
             using (var cfgDatabase = new NoahCfgDatabaseIF())
-            {
                 Assert.True(File.Exists(ConfigurationFile));
+
+            // The next process, before any change was made, finds a readable store.
+            jsonLayer.GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            using (var cfgDatabase = new NoahCfgDatabaseIF())
+            {
                 cfgDatabase.PutConfigurationData("TestsStart", "Colour", "blue");
                 Assert.Contains("\"TestsStart\"", File.ReadAllText(ConfigurationFile));
+                Assert.Equal("blue", ValueOf(cfgDatabase, "TestsStart"));
             }
         }
 
