@@ -44,14 +44,15 @@ namespace Tests
         {
             // A new process: no JSON store in memory and no file on disk.
             File.Delete(ConfigurationFile);
-            Type jsonLayer = typeof(NoahCfgDatabaseIF).Assembly.GetType("NoahCfgDatabaseInterface.NoahCfgJsonAccesslayer");
-            jsonLayer.GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            FieldInfo storeInstance = typeof(NoahCfgDatabaseIF).Assembly.GetType("NoahCfgDatabaseInterface.NoahCfgJsonAccesslayer")
+                .GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+            storeInstance.SetValue(null, null);
 
             using (var cfgDatabase = new NoahCfgDatabaseIF())
                 Assert.True(File.Exists(ConfigurationFile));
 
             // The next process, before any change was made, finds a readable store.
-            jsonLayer.GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            storeInstance.SetValue(null, null);
             using (var cfgDatabase = new NoahCfgDatabaseIF())
             {
                 cfgDatabase.PutConfigurationData("TestsStart", "Colour", "blue");
