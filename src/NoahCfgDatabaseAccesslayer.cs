@@ -236,7 +236,8 @@ namespace NoahCfgDatabaseInterface
             {
                 // This is the one place that turns an open failure into a retry or a repair.
                 // Native error 25028 flips the flag and reopens with the other string. Any other
-                // SqlCeException tries RunRepair and, on success, calls this method again.
+                // SqlCeException tries RunRepair and, on success, calls this method again; if the
+                // repair fails, the exception is passed on.
                 sqlCeConnection.Open();
                 if (NoahLogContext.log.IsDebugEnabled)
                 {
@@ -263,6 +264,8 @@ namespace NoahCfgDatabaseInterface
                     // keep recursing.
                     ConnectToDatabase();
                 }
+                else
+                    throw;
             }
             catch (Exception ex)
             {
@@ -1309,6 +1312,7 @@ namespace NoahCfgDatabaseInterface
                     // (the database file name plus ".zip") or the bare database file. The zip is
                     // preferred when both exist.
                     restorePath = Path.Combine(restorePath, Settings.Default.NOAHCfgDatabaseConnectionString);
+                    string bareFile = restorePath;
                     if (File.Exists(restorePath + ".zip"))
                     {
                         restorePath += ".zip";
@@ -1402,11 +1406,13 @@ namespace NoahCfgDatabaseInterface
                         if (NoahLogContext.log.IsInfoEnabled)
                             NoahLogContext.log.InfoFormat("NoahCfgDatabaseAccesslayer.DbRestore: {0}", restorePath);
                         File.Copy(restorePath, DatabaseName, true);
-                        File.Delete(restorePath);
-                        // Directory.Delete without recursion removes only an empty folder. When
-                        // the restore used a bare file, not a zip, this is the folder the user
-                        // picked, and it throws if anything else is in it.
-                        Directory.Delete(Path.GetDirectoryName(restorePath));
+                        // Only a file extracted from the zip is removed, with its NoahRestoreTemp2
+                        // folder. A bare file and the folder the user picked stay as they are.
+                        if (restorePath != bareFile)
+                        {
+                            File.Delete(restorePath);
+                            Directory.Delete(Path.GetDirectoryName(restorePath));
+                        }
                     }
                     else
                     {
@@ -1516,10 +1522,12 @@ namespace NoahCfgDatabaseInterface
                     // reset to match. Later connections built by MakeSqlConnection then use the
                     // same string the file was created with.
                     ServerSettings.Instance.TotalTimeSetSecondary = false;
-                    SqlCeEngine eng = new SqlCeEngine(conStr);
-                    // SqlCeEngine.CreateDatabase throws if the file exists. The File.Exists check
-                    // above is what keeps this path to the first start only.
-                    eng.CreateDatabase();
+                    using (SqlCeEngine eng = new SqlCeEngine(conStr))
+                    {
+                        // SqlCeEngine.CreateDatabase throws if the file exists. The File.Exists check
+                        // above is what keeps this path to the first start only.
+                        eng.CreateDatabase();
+                    }
 
                     SqlCeConnection conn;
                     conn = new SqlCeConnection(conStr);
@@ -1604,6 +1612,7 @@ namespace NoahCfgDatabaseInterface
                 {
                     NoahLogContext.log.Error(ex);
                 }
+                throw;
             }
         }
 
@@ -1629,12 +1638,15 @@ namespace NoahCfgDatabaseInterface
                     using (SqlCeCommand cmd = new SqlCeCommand("Select Scope from CfgValues order by ID", sqlCeConnection))
                     {
                         cmd.CommandType = CommandType.Text;
-                        var sdr = new SmartDataReader(cmd.ExecuteReader());
-                        int i = 0;
-                        while (sdr.Read())
+                        using (SqlCeDataReader dr = cmd.ExecuteReader())
                         {
-                            scopes[i] = sdr.GetString("Scope");
-                            i++;
+                            var sdr = new SmartDataReader(dr);
+                            int i = 0;
+                            while (sdr.Read())
+                            {
+                                scopes[i] = sdr.GetString("Scope");
+                                i++;
+                            }
                         }
                     }
                 }
@@ -1662,12 +1674,14 @@ namespace NoahCfgDatabaseInterface
                     using (SqlCeCommand cmd = new SqlCeCommand("Select Scope, ScopeValues from CfgValues order by ID", sqlCeConnection))
                     {
                         cmd.CommandType = CommandType.Text;
-                        var sdr = cmd.ExecuteReader();
-                        while (sdr.Read())
+                        using (var sdr = cmd.ExecuteReader())
                         {
-                            scopes.Add((string)sdr["Scope"]);
-                           
-                            scopeValues.Add((byte[])sdr["scopeValues"]);
+                            while (sdr.Read())
+                            {
+                                scopes.Add((string)sdr["Scope"]);
+
+                                scopeValues.Add((byte[])sdr["scopeValues"]);
+                            }
                         }
                     }
                 }
@@ -1694,13 +1708,15 @@ namespace NoahCfgDatabaseInterface
                     using (SqlCeCommand cmd = new SqlCeCommand("Select DataType, Key1, Key2, Data from ConfigTable", sqlCeConnection))
                     {
                         cmd.CommandType = CommandType.Text;
-                        var sdr = cmd.ExecuteReader();
-                        while (sdr.Read())
+                        using (var sdr = cmd.ExecuteReader())
                         {
-                            dataTypes.Add((string)sdr["DataType"]);
-                            keys1.Add((int)sdr["Key1"]);
-                            keys2.Add((int)sdr["Key2"]);
-                            data.Add((byte[])sdr["Data"]);
+                            while (sdr.Read())
+                            {
+                                dataTypes.Add((string)sdr["DataType"]);
+                                keys1.Add((int)sdr["Key1"]);
+                                keys2.Add((int)sdr["Key2"]);
+                                data.Add((byte[])sdr["Data"]);
+                            }
                         }
                     }
                 }
@@ -1764,15 +1780,17 @@ namespace NoahCfgDatabaseInterface
                     else
                     {
                         // Compact the database to secondary database with the real time.
-                        SqlCeEngine eng = new SqlCeEngine(this.UConnectionString);
-                        if (NoahLogContext.log.IsDebugEnabled)
-                            NoahLogContext.log.DebugFormat("NoahCfgDatabaseAccesslayer.SetTotalTimeSecondary: Start CMP");
-                        IsTimeRunningP = true;
-                        // Compact writes a new file from the plain one to the target string.
-                        // IsTimeRunningSecondary reports true while this runs. The flag is set
-                        // only after Compact returns, so an exception during compaction leaves it
-                        // false.
-                        eng.Compact(this.ConnectionString);
+                        using (SqlCeEngine eng = new SqlCeEngine(this.UConnectionString))
+                        {
+                            if (NoahLogContext.log.IsDebugEnabled)
+                                NoahLogContext.log.DebugFormat("NoahCfgDatabaseAccesslayer.SetTotalTimeSecondary: Start CMP");
+                            IsTimeRunningP = true;
+                            // Compact writes a new file from the plain one to the target string.
+                            // IsTimeRunningSecondary reports true while this runs. The flag is set
+                            // only after Compact returns, so an exception during compaction leaves it
+                            // false.
+                            eng.Compact(this.ConnectionString);
+                        }
                         if (NoahLogContext.log.IsDebugEnabled)
                             NoahLogContext.log.DebugFormat("NoahCfgDatabaseAccesslayer.SetTotalTimeSecondary: End CMP");
                         ServerSettings.Instance.TotalTimeSetSecondary = true;

@@ -58,7 +58,7 @@ namespace NoahCfgDatabaseInterface
         {
             try
             {
-                _MutexCTOR.WaitOne(0);
+                _MutexCTOR.WaitOne();
                 if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.NoahCfgDatabaseIF: Mutext.WaitOne");
 
                 _NoahCfgAccesslayer = NoahCfgJsonAccesslayer.Instance;
@@ -99,7 +99,14 @@ namespace NoahCfgDatabaseInterface
         /// <summary>as a safety precaution against the caller forgetting to call Dispose.</summary>
         ~NoahCfgDatabaseIF()
         {
-            Dispose(false);
+            try
+            {
+                Dispose(false);
+            }
+            catch (Exception)
+            {
+                // CheckIfNoahDownloadStop has logged it; an exception must not leave the finalizer thread.
+            }
         }
 
         private void MigrateToJsonCfgFile()
@@ -614,6 +621,10 @@ namespace NoahCfgDatabaseInterface
             {
                 if (log.IsWarnEnabled) log.WarnFormat("NoahCfgDatabaseIF.FuncToExecStopService: Service '{0}' failed to start within '{1}' seconds", _NoahUpdateServiceName, timeout.Seconds);
             }
+            catch (System.InvalidOperationException ex)
+            {
+                if (log.IsWarnEnabled) log.WarnFormat("NoahCfgDatabaseIF.FuncToExecStopService: Service '{0}' could not be stopped: {1}", _NoahUpdateServiceName, ex);
+            }
             finally
             {
                 if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.FuncToExecStopService: New Service status: '{0}'", _sc.Status);
@@ -836,7 +847,7 @@ namespace NoahCfgDatabaseInterface
                             if (systemLevelFileValues.ChunckNo == systemLevelFileValues.Chuncks - 1)
                             {
                                 string startFile = null;
-                                string[] allChunckFiles = Directory.GetFiles(directoryPath);
+                                string[] allChunckFiles = Enumerable.Range(0, systemLevelFileValues.Chuncks).Select(n => tempFileName + n).ToArray();
                                 foreach (string chunckFile in allChunckFiles)
                                 {
                                     if (startFile == null)
@@ -1484,13 +1495,13 @@ namespace NoahCfgDatabaseInterface
                             {
                                 string[] installedBuildNumberParts = module.BuildNo.Split(c);
                                 string[] existingBuildNumberParts = existingModule.BuildNo.Split(c);
-                                int installedBuildNumber;
-                                if (Int32.TryParse(installedBuildNumberParts[0] + installedBuildNumberParts[1] + installedBuildNumberParts[2], out installedBuildNumber))
+                                Version installedBuildNumber;
+                                if (Version.TryParse(installedBuildNumberParts[0] + "." + installedBuildNumberParts[1] + "." + installedBuildNumberParts[2], out installedBuildNumber))
                                 {
-                                    int existingBuildNumber;
+                                    Version existingBuildNumber;
 
-                                    Int32.TryParse(existingBuildNumberParts[0] + existingBuildNumberParts[1] + existingBuildNumberParts[2], out existingBuildNumber);
-                                    if (existingBuildNumber < installedBuildNumber && newModules.Find(item => item.Name == module.Name) == null)
+                                    Version.TryParse(existingBuildNumberParts[0] + "." + existingBuildNumberParts[1] + "." + existingBuildNumberParts[2], out existingBuildNumber);
+                                    if (installedBuildNumber.CompareTo(existingBuildNumber) > 0 && newModules.Find(item => item.Name == module.Name) == null)
                                     {
                                         if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.BuildUpdateList: Adding module: {0} version {1}", module.Name, module.BuildNo);
                                         newModules.Add(module);

@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using CoreUtil;
 using NoahCfgDatabaseInterface;
 using NoahDataInterfaces;
@@ -59,6 +61,14 @@ namespace Tests
                 Assert.Contains("\"TestsStart\"", File.ReadAllText(ConfigurationFile));
                 Assert.Equal("blue", ValueOf(cfgDatabase, "TestsStart"));
             }
+
+            // A construction on another thread waits for the one in progress, then goes on.
+            var constructing = (Mutex)typeof(NoahCfgDatabaseIF).GetField("_MutexCTOR", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            constructing.WaitOne();
+            Task second = Task.Run(() => new NoahCfgDatabaseIF().Dispose());
+            Assert.False(second.Wait(500));
+            constructing.ReleaseMutex();
+            second.Wait();
         }
 
         [Fact]
@@ -207,7 +217,7 @@ namespace Tests
         [Fact]
         public void ScopesAndModulesToUpdate()
         {
-            string[] modules = { "TestsModA", "TestsModB", "TestsModC" };
+            string[] modules = { "TestsModA", "TestsModB", "TestsModC", "TestsModD" };
             string[] parts = { "_ProductName", "_FileName", "_BuildNumber", "_NewVersion" };
             using (var cfgDatabase = Open(modules.SelectMany(m => parts.Select(p => m + p)).ToArray()))
             {
@@ -215,22 +225,23 @@ namespace Tests
                 {
                     cfgDatabase.PutConfigurationData(module + "_ProductName", "ProductName", module);
                     cfgDatabase.PutConfigurationData(module + "_FileName", "FileName", module + ".exe");
-                    cfgDatabase.PutConfigurationData(module + "_BuildNumber", "BuildNumber", "4.2.3");
+                    cfgDatabase.PutConfigurationData(module + "_BuildNumber", "BuildNumber", module == "TestsModD" ? "4.10.0" : "4.2.3");
                     cfgDatabase.PutConfigurationData(module + "_NewVersion", "NewVersion", "4.2.3");
                 }
                 string[] scopes;
                 cfgDatabase.GetScopes(out scopes);
                 Assert.Contains("TestsModA_NewVersion", scopes);
 
-                // A is not installed, B is installed in an older build, C in the same build.
+                // A is not installed, B and D are installed in an older build, C in the same build.
                 Noah4Module[] installed =
                 {
                     new Noah4Module { Name = "TestsModB", FileName = "TestsModB.exe", BuildNo = "4.2.2" },
                     new Noah4Module { Name = "TestsModC", FileName = "TestsModC.exe", BuildNo = "4.2.3" },
+                    new Noah4Module { Name = "TestsModD", FileName = "TestsModD.exe", BuildNo = "4.9.99" },
                 };
                 Noah4Module[] toUpdate = cfgDatabase.GetUnInstalledModulesDef(installed);
 
-                Assert.Equal(new[] { "TestsModA", "TestsModB" }, toUpdate.Select(m => m.Name).Where(modules.Contains).OrderBy(n => n));
+                Assert.Equal(new[] { "TestsModA", "TestsModB", "TestsModD" }, toUpdate.Select(m => m.Name).Where(modules.Contains).OrderBy(n => n));
             }
         }
 
@@ -257,6 +268,19 @@ namespace Tests
             };
             using (var cfgDatabase = Open(scopes))
             {
+                // An instance that was never disposed is finalized while its download check fails.
+                var forgotten = new NoahCfgDatabaseIF();
+                cfgDatabase.PutConfigurationData("UseInternetUpdate_UseInternetUpdate", new byte[] { 1 });
+                try
+                {
+                    typeof(NoahCfgDatabaseIF).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(forgotten, null);
+                }
+                finally
+                {
+                    GC.SuppressFinalize(forgotten);
+                    cfgDatabase.DeleteConfigurationData("UseInternetUpdate_UseInternetUpdate");
+                }
+
                 cfgDatabase.CheckIfNoahDownloadStart();
 
                 Assert.All(scopes, scope => Assert.NotNull(cfgDatabase.GetConfigurationData(scope)));

@@ -61,22 +61,28 @@ namespace Tests
         }
 
         [Fact]
-        public void ReceivedChunkIsStoredUnderItsNumber()
+        public void ReceivedChunksAreStoredUnderTheirNumberAndJoinedInOrder()
         {
-            string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRIVEVEX", "Noah", "SystemUpdate", "Data");
-            string stored = Path.Combine(dataFolder, "update.bin1");
+            string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PRIVEVEX\\Noah\\SystemUpdate\\Data");
+            string tempFileName = dataFolder + "\\update.bin";
+            Directory.CreateDirectory(dataFolder);
+            File.WriteAllText(dataFolder + "\\leftover.txt", "");
             try
             {
-                Run(cfgDatabase, Noah4EngineCommandEnum.PutSystemLevelFileChuncks,
-                    new SystemLevelFileValues { FileName = "update.bin", ChunckNo = 1, Chuncks = 3, Chunck = new byte[] { 5, 6, 7 } });
+                for (int chunk = 0; chunk < 11; chunk++)
+                    Run(cfgDatabase, Noah4EngineCommandEnum.PutSystemLevelFileChuncks,
+                        new SystemLevelFileValues { FileName = "update.bin", ChunckNo = chunk, Chuncks = 12, Chunck = new byte[] { 5, (byte)chunk } });
+                Assert.Equal(new byte[] { 5, 1 }, File.ReadAllBytes(tempFileName + 1));
 
-                Assert.Equal(new byte[] { 5, 6, 7 }, File.ReadAllBytes(stored));
+                // The last chunk writes the batch file that joins them, which cannot run here.
+                Assert.ThrowsAny<Exception>(() => Run(cfgDatabase, Noah4EngineCommandEnum.PutSystemLevelFileChuncks,
+                    new SystemLevelFileValues { FileName = "update.bin", ChunckNo = 11, Chuncks = 12, Chunck = new byte[] { 5, 11 } }));
+                string chunks = string.Join("+", Enumerable.Range(0, 12).Select(n => "\"" + tempFileName + n + "\" "));
+                Assert.Equal("Copy /b " + chunks + " \"" + tempFileName + "\"", File.ReadLines(dataFolder + "\\batch.bat").First());
             }
             finally
             {
-                File.Delete(stored);
-                if (!Directory.EnumerateFileSystemEntries(dataFolder).Any())
-                    Directory.Delete(dataFolder);
+                Directory.Delete(dataFolder, true);
             }
         }
 
