@@ -523,12 +523,12 @@ namespace NoahCfgDatabaseInterface
                 {
                     using (SqlCeCommand cmd = new SqlCeCommand(m_szGetVersionNo, sqlCeConnection))
                     {
-                        object obldv = cmd.ExecuteScalar();
-                        if (obldv != DBNull.Value)
+                        object version = cmd.ExecuteScalar();
+                        if (version != DBNull.Value)
                         {
                             // The direct cast requires the Version column to come back as int. A
                             // wider type would throw here and be reported as 0.
-                            return ((int) obldv);
+                            return ((int) version);
                         }
                     }
                 }
@@ -1741,16 +1741,16 @@ namespace NoahCfgDatabaseInterface
         {
             if (NoahLogContext.log.IsDebugEnabled)
                 NoahLogContext.log.DebugFormat("NoahCfgDatabaseAccesslayer.MakeSqlConnection: Settings {0}", ServerSettings.Instance.TotalTimeSetSecondary);
-            SqlCeConnection sqlCeConnection1 = new SqlCeConnection();
+            SqlCeConnection connection = new SqlCeConnection();
             if (ServerSettings.Instance.TotalTimeSetSecondary)
             {
-                sqlCeConnection1.ConnectionString = ConnectionString;
+                connection.ConnectionString = ConnectionString;
             }
             else
             {
-                sqlCeConnection1.ConnectionString = UConnectionString;
+                connection.ConnectionString = UConnectionString;
             }
-            return sqlCeConnection1;
+            return connection;
         }
 
         #endregion

@@ -484,14 +484,14 @@ namespace NoahCfgDatabaseInterface
         {
             if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.GetServiceStartUpMode: ");
 
-            var sMode = new ManagementObjectSearcher(string.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", serviceName));
-            if (null == sMode)
+            var searcher = new ManagementObjectSearcher(string.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", serviceName));
+            if (null == searcher)
             {
                 return "<null>";
             }
             try
             {
-                foreach (ManagementObject o in sMode.Get())
+                foreach (ManagementObject o in searcher.Get())
                 {
                     return o.GetPropertyValue("StartMode").ToString();
                 }
@@ -513,8 +513,8 @@ namespace NoahCfgDatabaseInterface
         private static bool IsOASInstallation()
         {
             bool oasInstallation = false;
-            using (RegistryKey hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-            using (RegistryKey subKey = hklm64.OpenSubKey("SOFTWARE\\PRIVEVEX\\Installationinfo\\Noah\\v4"))
+            using (RegistryKey hklm32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey subKey = hklm32.OpenSubKey("SOFTWARE\\PRIVEVEX\\Installationinfo\\Noah\\v4"))
             {
                 if (subKey != null)
                 {

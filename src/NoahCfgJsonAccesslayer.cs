@@ -26,7 +26,7 @@ namespace NoahCfgDatabaseInterface
         /// Guards only the creation of the shared instance; the read and write methods themselves
         /// take no lock.
         /// </summary>
-        private static readonly object SQLiteDataManagerLock = new object();
+        private static readonly object InstanceLock = new object();
         public NoahCfgJsonAccesslayer()
         {
             // An existing file is loaded as is; a new empty configuration is written to disk at once,
@@ -55,7 +55,7 @@ namespace NoahCfgDatabaseInterface
                 // Make this singleton thread safe. Double check locking
                 if (_Instance == null)
                 {
-                    lock (SQLiteDataManagerLock)
+                    lock (InstanceLock)
                     {
                         if (_Instance == null)
                         {
@@ -80,11 +80,11 @@ namespace NoahCfgDatabaseInterface
         /// </summary>
         void LogCfgValues(string ident, string[] scopes, Configuration c)
         {
-            foreach( CfgValues cflaw in c.CfgValues)
+            foreach( CfgValues cfgValue in c.CfgValues)
             {
-                if (scopes.Contains(cflaw.Scope))
+                if (scopes.Contains(cfgValue.Scope))
                 {
-                    l.log.DebugFormat("NoahCfgJsonAccesslayer.WriteConfiguration: {0} scope {1}, value {2}", ident, cflaw.Scope, Util.ArrayToCommaSepString(cflaw.ScopeValue));
+                    l.log.DebugFormat("NoahCfgJsonAccesslayer.WriteConfiguration: {0} scope {1}, value {2}", ident, cfgValue.Scope, Util.ArrayToCommaSepString(cfgValue.ScopeValue));
                 }
             }
         }

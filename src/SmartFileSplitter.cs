@@ -12,7 +12,7 @@ namespace NoahCfgDatabaseInterface
     class SmartFileSplitter : IDisposable
     {
         private int _PackageSize = 64;
-        public List<byte[]> _ListOfFileStreamObjects;
+        public List<byte[]> _FileChunks;
         private string _Tempfilenames;
         public SmartFileSplitter()
         {
@@ -31,7 +31,7 @@ namespace NoahCfgDatabaseInterface
                 SplitFile(fileName);
                 // The chunk number counts from 0. An index outside the list throws, and the
                 // exception is passed on to the caller.
-                return _ListOfFileStreamObjects[chunkNo];
+                return _FileChunks[chunkNo];
             }
             catch (Exception)
             {
@@ -74,10 +74,10 @@ namespace NoahCfgDatabaseInterface
                     return;
                 }
 
-                int numberOfParticles, remainingSize;
+                int numberOfChunks, remainingSize;
                 // Converting the length through int.Parse throws for files over int.MaxValue
                 // bytes. That exception is swallowed here and gives -1 in CalculateSize.
-                numberOfParticles = int.Parse(fileStreamObj.Length.ToString()) / sizeOfEachFile;
+                numberOfChunks = int.Parse(fileStreamObj.Length.ToString()) / sizeOfEachFile;
                 remainingSize = int.Parse(fileStreamObj.Length.ToString()) % sizeOfEachFile;
 
 
@@ -85,21 +85,21 @@ namespace NoahCfgDatabaseInterface
                 // chunks and 18928 bytes left over, so 3 chunks.
                 if (remainingSize > 0)
                 {
-                    numberOfParticles++;
+                    numberOfChunks++;
                 }
 
                 byte[] data = null;
-                string PathName = fileName.Substring(fileName.LastIndexOf("\\") + 1);
-                string Name = fileName.Substring(0, fileName.LastIndexOf("\\"));
+                string Name = fileName.Substring(fileName.LastIndexOf("\\") + 1);
+                string PathName = fileName.Substring(0, fileName.LastIndexOf("\\"));
 
-                _ListOfFileStreamObjects = new List<byte[]>( numberOfParticles);
+                _FileChunks = new List<byte[]>( numberOfChunks);
 
-                for (int i = 0; i < numberOfParticles; i++)
+                for (int i = 0; i < numberOfChunks; i++)
                 {
 
                     // Only the last chunk is shorter, and only when the length is not an exact
                     // multiple of the chunk size.
-                    if (remainingSize > 0 && i == numberOfParticles - 1)
+                    if (remainingSize > 0 && i == numberOfChunks - 1)
                     {
                         data = new byte[remainingSize];
                         fileStreamObj.Read(data, 0, remainingSize);
@@ -111,10 +111,10 @@ namespace NoahCfgDatabaseInterface
                     }
 
 
-                    _ListOfFileStreamObjects.Add(data);
+                    _FileChunks.Add(data);
                     // The chunks are named as the file followed by their number, joined with '+'
                     // for the copy command.
-                    _Tempfilenames = (i == 0 ? "" : _Tempfilenames + "+") + PathName + i;
+                    _Tempfilenames = (i == 0 ? "" : _Tempfilenames + "+") + Name + i;
 
                 }
                 fileStreamObj.Close();
@@ -145,19 +145,19 @@ namespace NoahCfgDatabaseInterface
                     return 0;
                 }
 
-                int numberOfParticles, remainingSize;
-                numberOfParticles = int.Parse(fileStreamObj.Length.ToString()) / sizeOfEachFile;
+                int numberOfChunks, remainingSize;
+                numberOfChunks = int.Parse(fileStreamObj.Length.ToString()) / sizeOfEachFile;
                 remainingSize = int.Parse(fileStreamObj.Length.ToString()) % sizeOfEachFile;
 
 
                 if (remainingSize > 0)
                 {
-                    numberOfParticles++;
+                    numberOfChunks++;
                 }
 
                 fileStreamObj.Close();
 
-                return numberOfParticles;
+                return numberOfChunks;
             }
             catch (FileNotFoundException)
             {
