@@ -1113,7 +1113,6 @@ namespace NoahCfgDatabaseInterface
         {
             try
             {
-                FileInfo temppathFileinfo = new FileInfo(_tempPathFileName);
                 string outputFile = _tempPathFileName + ".zip";
                 if (NoahLogContext.log.IsDebugEnabled)
                     NoahLogContext.log.DebugFormat("NoahCfgDatabaseAccesslayer.ZipBackupFile: {0}", outputFile);
@@ -1316,51 +1315,47 @@ namespace NoahCfgDatabaseInterface
                     if (File.Exists(restorePath + ".zip"))
                     {
                         restorePath += ".zip";
-                        FileInfo destpathFileInfo = new FileInfo(restorePath);
                         string extractDir = String.Empty;
                         var listdir = Path.GetDirectoryName(restorePath);
                         using (ZipInputStream s = new ZipInputStream(File.OpenRead(restorePath)))
                         {
                             ZipEntry entry;
-                            using (ZipInputStream gzipInputStream = new ZipInputStream(destpathFileInfo.OpenRead()))
+                            while ((entry = s.GetNextEntry()) != null)
                             {
-                                while ((entry = s.GetNextEntry()) != null)
+                                if (entry.IsFile)
                                 {
-                                    if (entry.IsFile)
+                                    if (entry.Name != "")
                                     {
-                                        if (entry.Name != "")
+                                        // Each entry is written to a NoahRestoreTemp2 folder
+                                        // next to the zip, using only the entry's file name.
+                                        // With several file entries, later ones are written
+                                        // after earlier ones and restorePath ends on the last
+                                        // one.
+                                        extractDir = Path.Combine(listdir,Path.Combine("NoahRestoreTemp2", Path.GetFileName(entry.Name)));
+                                        if (!File.Exists(extractDir) && !Directory.Exists(extractDir))
+                                            Directory.CreateDirectory(Path.GetDirectoryName(extractDir));
+                                        using (FileStream streamWriter = File.Create(extractDir))
                                         {
-                                            // Each entry is written to a NoahRestoreTemp2 folder
-                                            // next to the zip, using only the entry's file name.
-                                            // With several file entries, later ones are written
-                                            // after earlier ones and restorePath ends on the last
-                                            // one.
-                                            extractDir = Path.Combine(listdir,Path.Combine("NoahRestoreTemp2", Path.GetFileName(entry.Name)));
-                                            if (!File.Exists(extractDir) && !Directory.Exists(extractDir))
-                                                Directory.CreateDirectory(Path.GetDirectoryName(extractDir));
-                                            using (FileStream streamWriter = File.Create(extractDir))
+                                            int size = 2048;
+                                            byte[] data = new byte[2048];
+                                            // A read of 0 from ZipInputStream marks the end of
+                                            // the current entry, not of the archive. The outer
+                                            // loop then moves on with GetNextEntry.
+                                            while (true)
                                             {
-                                                int size = 2048;
-                                                byte[] data = new byte[2048];
-                                                // A read of 0 from ZipInputStream marks the end of
-                                                // the current entry, not of the archive. The outer
-                                                // loop then moves on with GetNextEntry.
-                                                while (true)
-                                                {
-                                                    size = s.Read(data, 0, data.Length);
-                                                    if (size > 0)
-                                                        streamWriter.Write(data, 0, size);
-                                                    else
-                                                        break;
-                                                }
-                                                streamWriter.Close();
+                                                size = s.Read(data, 0, data.Length);
+                                                if (size > 0)
+                                                    streamWriter.Write(data, 0, size);
+                                                else
+                                                    break;
                                             }
+                                            streamWriter.Close();
                                         }
                                     }
                                 }
-                                s.Close();
-                                restorePath = extractDir;
                             }
+                            s.Close();
+                            restorePath = extractDir;
                         }
                     }
 

@@ -260,9 +260,8 @@ namespace NoahCfgDatabaseInterface
             {
                 if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.ToggelWebServiceIntegration: Enter: ");
 
-                string valueStr = value.ToString();
                 DeleteConfigurationData("WebServiceIntegration");
-                PutConfigurationData("WebServiceIntegration", "UseWebService", valueStr);
+                PutConfigurationData("WebServiceIntegration", "UseWebService", value.ToString());
             }
             catch (Exception e)
             {
@@ -409,8 +408,7 @@ namespace NoahCfgDatabaseInterface
                         this.PutConfigurationData(dataTypeSettings + "_" + s, s, "True");
                         break;
                     case "AutomaticDownload":
-                        bool useAutomaticDownload = false;
-                        if (log.IsDebugEnabled) log.DebugFormat("Saving: {0} {1} {2}", dataTypeSettings, s, Convert.ToString(useAutomaticDownload));
+                        if (log.IsDebugEnabled) log.DebugFormat("Saving: {0} {1} {2}", dataTypeSettings, s, "False");
                         this.PutConfigurationData(dataTypeSettings + "_" + s, s, "False");
                         break;
                     case "Email":
@@ -904,7 +902,7 @@ namespace NoahCfgDatabaseInterface
                             break;
 
                         case Noah4EngineCommandEnum.GetSystemHelperFile:
-                            var version = ((int)engineCmd.Data);
+                            var version = (int)engineCmd.Data;
                             if (log.IsDebugEnabled) log.DebugFormat("NoahCfgDatabaseIF.HandleNoahEngineDataObject: GetSystemHelperFile version: {0}", version);
 
                             var tempFilePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString() + ".zip");
@@ -1345,9 +1343,9 @@ namespace NoahCfgDatabaseInterface
                     if (node.Name == "Property")
                     {
                         // Check if property exist and update if so
-                        foreach (var attribute in node.Attributes)
+                        foreach (XmlAttribute attribute in node.Attributes)
                         {
-                            if (((XmlAttribute)attribute).Name == property)
+                            if (attribute.Name == property)
                             {
                                 XmlHelper.Update(scopeNode.OwnerDocument, "Property", property, values[0]);
                                 return doc;
@@ -1440,7 +1438,6 @@ namespace NoahCfgDatabaseInterface
                             cfps = GetConfigurationData(p[0] + "_NewVersion");
                             if (cfps != null)
                             {
-                                string newVersion = cfps[0].Value;
                                 if (qr.BuildNo != null && qr.FileName != null && qr.Name != null)
                                     queryResult.Add(qr);
                             }
@@ -1624,8 +1621,6 @@ namespace NoahCfgDatabaseInterface
             lock (lockJobs)
             {
                 if (!jobs.ContainsKey(jobid)) return;
-
-                JobInfo jobinfo = jobs[jobid];
 
                 jobs.Remove(jobid);
             }

@@ -281,11 +281,10 @@ namespace NoahCfgDatabaseInterface
             try
             {
                 scopeValues = null;
-                List<byte[]> scopeValuesList = new List<byte[]>();
+                List<byte[]> scopeValuesList;
                 List<int> ids;
                 List<DateTime> lastModsList;
-                // The local list created above is replaced by this out value, which is null when
-                // nothing matches.
+                // The list is null when nothing matches.
                 GetAllConfigurationDataByScope(scope, out scopeValuesList, out ids, out lastModsList);
                 if( scopeValuesList != null && scopeValuesList.Count > 0)
                 {
@@ -316,7 +315,6 @@ namespace NoahCfgDatabaseInterface
             try
             {
                 data = null;
-                List<byte[]> dataList = new List<byte[]>();
                 // Same three-part key as in PutConfigurationData; more than one match only occurs
                 // if the file was edited or written by other code.
                 List<ConfigTable> configTables =  Configuration.ConfigTables.FindAll(x => x.DataType == dataType && x.key1 == key1 && x.key2 == key2);
@@ -358,8 +356,6 @@ namespace NoahCfgDatabaseInterface
             lastMods = null;
             try
             {
-                scopeValues = null;
-                List<byte[]> dataList = new List<byte[]>();
                 // FindAll returns a new list, so the caller cannot change Configuration through
                 // these lists; the byte arrays are still shared.
                 List<CfgValues> cfgValues = Configuration.CfgValues.FindAll(x => x.Scope == scope);
@@ -394,8 +390,6 @@ namespace NoahCfgDatabaseInterface
             try
             {
                 List<CfgValues> cfgValues = Configuration.CfgValues;
-                List<CfgValues> cfgValues1 = cfgValues.FindAll(x => x.Scope == scope);
-                // The count comes from the full list; the filtered copy above does not change it.
                 count = cfgValues.Count(x => x.Scope == scope);
                 if (l.log.IsDebugEnabled)
                 {
