@@ -694,34 +694,34 @@ namespace NoahCfgDatabaseInterface
                         case Noah4EngineCommandEnum.PUTUPDATETARGET:
                             break;
                         case Noah4EngineCommandEnum.DeleteConfigurationDataByScope:
-                            Noah4ConfigurationDataByPropertyValue cfgPropertyScopeCmd1 = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
-                            if (cfgPropertyScopeCmd1 != null)
+                            Noah4ConfigurationDataByPropertyValue deleteScopeCmd = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
+                            if (deleteScopeCmd != null)
                             {
-                                DeleteConfigurationData(cfgPropertyScopeCmd1.Scope);
+                                DeleteConfigurationData(deleteScopeCmd.Scope);
                             }
                             noahEngineDataObject = null;   
                             break;
                         case Noah4EngineCommandEnum.DeleteConfigurationData:
-                            Noah4ConfigData cfgConfigDataCmd1 = engineCmd.Data as Noah4ConfigData;
-                            if (cfgConfigDataCmd1 != null)
+                            Noah4ConfigData deleteDataCmd = engineCmd.Data as Noah4ConfigData;
+                            if (deleteDataCmd != null)
                             {
-                                DeleteConfigurationData(cfgConfigDataCmd1.DataType, cfgConfigDataCmd1.Key1, cfgConfigDataCmd1.Key2);
+                                DeleteConfigurationData(deleteDataCmd.DataType, deleteDataCmd.Key1, deleteDataCmd.Key2);
                             }
                             break;        
                         case Noah4EngineCommandEnum.GetCfgConfigData:
-                            Noah4ConfigData cfgConfigDataCmd2 = engineCmd.Data as Noah4ConfigData;
-                            if (cfgConfigDataCmd2 != null)
+                            Noah4ConfigData getDataCmd = engineCmd.Data as Noah4ConfigData;
+                            if (getDataCmd != null)
                             {
-                                GetConfigurationData(cfgConfigDataCmd2.DataType, cfgConfigDataCmd2.Key1, cfgConfigDataCmd2.Key2, out cfgConfigDataCmd2.Data);
-                                noahEngineDataObject = cfgConfigDataCmd2.Data;
+                                GetConfigurationData(getDataCmd.DataType, getDataCmd.Key1, getDataCmd.Key2, out getDataCmd.Data);
+                                noahEngineDataObject = getDataCmd.Data;
                             
                             }
                             break;
                         case Noah4EngineCommandEnum.PutCfgConfigData:
-                            Noah4ConfigData cfgConfigDataCmd3 = engineCmd.Data as Noah4ConfigData;
-                            if (cfgConfigDataCmd3 != null)
+                            Noah4ConfigData putDataCmd = engineCmd.Data as Noah4ConfigData;
+                            if (putDataCmd != null)
                             {
-                                PutConfigurationData(cfgConfigDataCmd3.DataType, cfgConfigDataCmd3.Key1, cfgConfigDataCmd3.Key2, cfgConfigDataCmd3.Data);
+                                PutConfigurationData(putDataCmd.DataType, putDataCmd.Key1, putDataCmd.Key2, putDataCmd.Data);
                             }
                             noahEngineDataObject = null;
                             break;
@@ -731,11 +731,11 @@ namespace NoahCfgDatabaseInterface
                             noahEngineDataObject = null;
                             break;
                         case Noah4EngineCommandEnum.GetAllConfigurationDataByScope:
-                            CfgScopeValues scopeValues1 = engineCmd.Data as CfgScopeValues;
-                            if (scopeValues1 != null)
+                            CfgScopeValues allScopeValues = engineCmd.Data as CfgScopeValues;
+                            if (allScopeValues != null)
                             {
-                                GetAllConfigurationDataByScope(scopeValues1.Scope, out scopeValues1);
-                                noahEngineDataObject = scopeValues1;
+                                GetAllConfigurationDataByScope(allScopeValues.Scope, out allScopeValues);
+                                noahEngineDataObject = allScopeValues;
                             }
                             else
                             {
@@ -755,35 +755,35 @@ namespace NoahCfgDatabaseInterface
                             noahEngineDataObject = null;
                             break;
                         case Noah4EngineCommandEnum.UpdateConfigurrationDataById:
-                            Noah4ConfigData cfgData1 = engineCmd.Data as Noah4ConfigData;
-                            if (cfgData1 != null)
+                            Noah4ConfigData updateByIdCmd = engineCmd.Data as Noah4ConfigData;
+                            if (updateByIdCmd != null)
                             {
-                                UpdateConfigurrationDataById(cfgData1.Key1, cfgData1.Data);
+                                UpdateConfigurrationDataById(updateByIdCmd.Key1, updateByIdCmd.Data);
                             }
                             noahEngineDataObject = null;
                             break;
                         case Noah4EngineCommandEnum.GETSCOPEVALUES:
-                            Noah4ConfigurationDataByPropertyValue cfgPropertyScopeCmd2 = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
-                            if (cfgPropertyScopeCmd2 != null)
+                            Noah4ConfigurationDataByPropertyValue getScopeValuesCmd = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
+                            if (getScopeValuesCmd != null)
                             {
-                                CfgProperty[] properties1 = GetConfigurationData(cfgPropertyScopeCmd2.Scope);
+                                CfgProperty[] scopeProperties = GetConfigurationData(getScopeValuesCmd.Scope);
 
-                                if (properties1 != null)
+                                if (scopeProperties != null)
                                 {
-                                    Noah4ConfigurationDataByPropertyValue[] scopeValues2 = new Noah4ConfigurationDataByPropertyValue[properties1.Length];
+                                    Noah4ConfigurationDataByPropertyValue[] propertyValues = new Noah4ConfigurationDataByPropertyValue[scopeProperties.Length];
                                     int i = 0;
 
-                                    foreach (CfgProperty p in properties1)
+                                    foreach (CfgProperty p in scopeProperties)
                                     {
                                         Noah4ConfigurationDataByPropertyValue opv = new Noah4ConfigurationDataByPropertyValue();
                                         opv.Property = p.Property;
                                         opv.Value = p.Value;
 
-                                        scopeValues2[i] = opv;
+                                        propertyValues[i] = opv;
                                         i++;
                                     }
 
-                                    noahEngineDataObject = scopeValues2;
+                                    noahEngineDataObject = propertyValues;
                                 }
                                 else
                                 {
@@ -792,10 +792,10 @@ namespace NoahCfgDatabaseInterface
                             }
                             break;
                         case Noah4EngineCommandEnum.PUTSCOPEVALUES:
-                            Noah4ConfigurationDataByPropertyValue cfgPropertyScopeCmd3 = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
-                            if (cfgPropertyScopeCmd3 != null)
+                            Noah4ConfigurationDataByPropertyValue putScopeValuesCmd = engineCmd.Data as Noah4ConfigurationDataByPropertyValue;
+                            if (putScopeValuesCmd != null)
                             {
-                                PutConfigurationData(cfgPropertyScopeCmd3.Scope, cfgPropertyScopeCmd3.Property, cfgPropertyScopeCmd3.Value);
+                                PutConfigurationData(putScopeValuesCmd.Scope, putScopeValuesCmd.Property, putScopeValuesCmd.Value);
                             }
                             noahEngineDataObject = null;
                             break;
@@ -913,47 +913,47 @@ namespace NoahCfgDatabaseInterface
                             break;
 
                         case Noah4EngineCommandEnum.GetSystemLevelFileChunk:
-                            string fileNameTemp = engineCmd.Data as string;
-                            string fileName1;
-                            if (fileNameTemp != null && fileNameTemp.Contains("NoahServerService.log"))
+                            string chunkRequest = engineCmd.Data as string;
+                            string chunkFileName;
+                            if (chunkRequest != null && chunkRequest.Contains("NoahServerService.log"))
                             {
-                                fileName1 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format("PRIVEVEX{0}Noah{0}Logs{0}{1}", Path.DirectorySeparatorChar, "NoahServerService.log"));
-                                string[] temp = fileNameTemp.Split(new char[] { ';' }, 2);
+                                chunkFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format("PRIVEVEX{0}Noah{0}Logs{0}{1}", Path.DirectorySeparatorChar, "NoahServerService.log"));
+                                string[] temp = chunkRequest.Split(new char[] { ';' }, 2);
                                 int partNr = -1;
                                 if (!Int32.TryParse(temp[0],out partNr)) break;
 
                                 SmartFileSplitter sfs = new SmartFileSplitter();
-                                noahEngineDataObject = sfs.GetFileChunk(fileName1, partNr);
+                                noahEngineDataObject = sfs.GetFileChunk(chunkFileName, partNr);
                                
                             } 
-                            else if (fileNameTemp != null)
+                            else if (chunkRequest != null)
                             {
-                                string[] temp = fileNameTemp.Split(new char[]{';'}, 2);
-                                fileName1 = temp[1];
+                                string[] temp = chunkRequest.Split(new char[]{';'}, 2);
+                                chunkFileName = temp[1];
                                 int partNr = -1;
                                 if (!Int32.TryParse(temp[0],out partNr)) break;
 
                                 SmartFileSplitter sfs = new SmartFileSplitter();
-                                noahEngineDataObject = sfs.GetFileChunk(fileName1, partNr);
+                                noahEngineDataObject = sfs.GetFileChunk(chunkFileName, partNr);
                             }
                             else noahEngineDataObject = null;
 
                             break;
                         case Noah4EngineCommandEnum.GetSystemLevelFileChuncks:
-                            string fileNameTemp1 = engineCmd.Data as string;
-                            string fileName2;
+                            string collectFileName = engineCmd.Data as string;
+                            string logFileName;
 
-                            if (fileNameTemp1 == "NoahServerService.log")
+                            if (collectFileName == "NoahServerService.log")
                             {
-                                fileName2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format("PRIVEVEX{0}Noah{0}Logs{0}{1}", Path.DirectorySeparatorChar, "NoahServerService.log"));
+                                logFileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), string.Format("PRIVEVEX{0}Noah{0}Logs{0}{1}", Path.DirectorySeparatorChar, "NoahServerService.log"));
 
                                 SmartFileSplitter sfs = new SmartFileSplitter();
-                                noahEngineDataObject = sfs.GetCollectCommand(fileName2);
+                                noahEngineDataObject = sfs.GetCollectCommand(logFileName);
                             }
-                            else if (fileNameTemp1 != null)
+                            else if (collectFileName != null)
                             {
                                 SmartFileSplitter sfs = new SmartFileSplitter();
-                                noahEngineDataObject = sfs.GetCollectCommand(fileNameTemp1);
+                                noahEngineDataObject = sfs.GetCollectCommand(collectFileName);
                             }
                             else noahEngineDataObject = null;
                             break;
