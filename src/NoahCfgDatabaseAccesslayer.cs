@@ -1337,7 +1337,7 @@ namespace NoahCfgDatabaseInterface
                                         using (FileStream streamWriter = File.Create(extractDir))
                                         {
                                             int size = 2048;
-                                            byte[] data = new byte[2048];
+                                            byte[] data = new byte[size];
                                             // A read of 0 from ZipInputStream marks the end of
                                             // the current entry, not of the archive. The outer
                                             // loop then moves on with GetNextEntry.
